@@ -29,7 +29,6 @@ public class SetupTests : IDisposable
     static void Write(string file, string text) { Directory.CreateDirectory(Path.GetDirectoryName(file)); File.WriteAllText(file,text); }
     BundleEngine Engine(string game) { return new BundleEngine(game,Mods,Path.Combine(temp,"state")); }
     string[] Tree(string dir) { return Directory.GetFiles(dir,"*",SearchOption.AllDirectories).Select(f => f+"="+File.ReadAllText(f)).OrderBy(f => f).ToArray(); }
-    string Backup() { return (string)XDocument.Load(Record).Root.Attribute("backup"); }
 
     [Fact]
     public void ExtractCommandUnpacksTheVerifiedPayload()
@@ -45,8 +44,9 @@ public class SetupTests : IDisposable
     public void InstallThenRestorePutsTheOriginalsBack()
     {
         Engine(Game).Install(Payload);
-        string backup=Backup();
-        Assert.Equal("installed", (string)XDocument.Load(Record).Root.Attribute("status"));
+        XElement record=XDocument.Load(Record).Root;
+        string backup=(string)record.Attribute("backup");
+        Assert.Equal("installed", (string)record.Attribute("status"));
         Assert.Equal(File.ReadAllText(Path.Combine(Payload,"Loader","winmm.dll")), File.ReadAllText(Path.Combine(Game,"winmm.dll")));
         Assert.Equal(new[] { "stand-in.txt" }, Directory.GetFiles(Path.Combine(Mods,"Steamodded")).Select(Path.GetFileName));
         Assert.True(File.Exists(Path.Combine(Mods,"ForesightHUD","stand-in.txt")));
