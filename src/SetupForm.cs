@@ -229,7 +229,7 @@ public sealed class SetupForm : Form
         Icon=Icon.ExtractAssociatedIcon(Application.ExecutablePath);
         Label title=new Label{Text="dr.Dorr的小丑牌整合",Font=new Font(Font.FontFamily,22f,FontStyle.Bold),Location=new Point(24,21),AutoSize=true};
         Controls.Add(title);
-        AddLabel("2026.11.28", 24,69,400,23, Color.FromArgb(117,224,190));
+        AddLabel(BundleEngine.Version, 24,69,400,23, Color.FromArgb(117,224,190));
         Button importTags=new Button{Text="导入标签管理（可选）",Location=new Point(460,104),Size=new Size(236,32)};
         importTags.Click += delegate {
             using (FolderBrowserDialog d=new FolderBrowserDialog()) {
